@@ -2210,7 +2210,7 @@ namespace ElleTia.Javascript
                 int iDelta = 0;
 
                 for(int i = 0; i < this.Length; i++) {
-                    if(_arrayData[i].String.Equals(value)) {
+                    if(value.Equals(_arrayData[i].String)) {
                         iDelta++;
                     }
                     else if(iDelta > 0 && i - iDelta >= 0) {
@@ -2402,6 +2402,8 @@ namespace ElleTia.Javascript
                         _arrayData[i - iDelta] = _arrayData[i];
                     }
                 }
+
+                this.Length -= iDelta;
             }
             else if(this.IsDictionary) {
                 List<String> oRemove = new List<String>();
@@ -2441,11 +2443,12 @@ namespace ElleTia.Javascript
                 }
             }
             else {
-                _stringData = "";
+                String input = this.SafeString;
+                _stringData = null;
 
                 if(filters.IsArray) {
                     foreach(JSON j in filters) {
-                        MatchCollection mc = Regex.Matches(_stringData, j.String);
+                        MatchCollection mc = Regex.Matches(input, j.String);
                         foreach(Match m in mc) {
                             _stringData += m.ToString();
                         }
@@ -2453,14 +2456,14 @@ namespace ElleTia.Javascript
                 }
                 else if(filters.IsDictionary) {
                     foreach(JSON j in filters) {
-                        MatchCollection mc = Regex.Matches(_stringData, j.Key);
+                        MatchCollection mc = Regex.Matches(input, j.Key);
                         foreach(Match m in mc) {
                             _stringData += m.ToString();
                         }
                     }
                 }
                 else {
-                    MatchCollection mc = Regex.Matches(_stringData, filters.String);
+                    MatchCollection mc = Regex.Matches(input, filters.String);
                     foreach(Match m in mc) {
                         _stringData += m.ToString();
                     }
@@ -3005,7 +3008,7 @@ namespace ElleTia.Javascript
         {
             _dynamicAllocation = true;
             if(this.Length > 0) {
-                JSON result = new JSON();
+                JSON result = new JSON().SetDynamic();
 
                 // This is an array of dictionaries.
                 if(this[0].IsDictionary) {
@@ -3094,7 +3097,7 @@ namespace ElleTia.Javascript
         {
             _dynamicAllocation = true;
             if(this.Length > 0) {
-                JSON result = new JSON();
+                JSON result = new JSON().SetDynamic();
 
                 // It's an array
                 if(this.IsArray) {
