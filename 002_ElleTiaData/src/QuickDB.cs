@@ -81,8 +81,10 @@ namespace ElleTia.Data
         }
         public override string ToString()
         {
-            if (sqlAdapter == null)
+            if (sqlAdapter == null && odbcAdapter == null)
                 return "Off-line DataSet";
+            else if (sqlAdapter == null)
+                return odbcAdapter.SelectCommand.Connection.ConnectionString;
             else
                 return sqlAdapter.SelectCommand.Connection.ConnectionString;
         }
