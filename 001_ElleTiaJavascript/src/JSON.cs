@@ -3538,7 +3538,7 @@ namespace ElleTia.Javascript
             WebRequest request = WebRequest.Create("http://query.yahooapis.com/v1/public/yql?q=" + query + "&format=json" + (incDiag ? "&diagnostics=true" : ""));
 
             JSON oRes = new JSON();
-            try                    { oRes = new JSON((new StreamReader(request.GetResponse().GetResponseStream())).ReadToEnd()); }
+            try                    { using(StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream())) { oRes = new JSON(reader.ReadToEnd()); } }
             catch(Exception e)     { throw new JSONException("YQL request failed: " + e.Message, e); }
             if(oRes["error"].Length > 0) { throw new JSONException("YQL parse failed: " + oRes["error"]["description"].String); }
 
