@@ -17,6 +17,9 @@ namespace ElleTia.Tests
 
         public JSONWebTests()
         {
+            // WebRequest keeps the proxy it reads first: under xunit on Mono, once System.Web has read its configuration
+            // (HttpUtility does), the test assembly's config file, with the proxy to the YQL stand-in, is no longer read.
+            Assert.NotNull(WebRequest.DefaultWebProxy);
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";

@@ -56,9 +56,26 @@ namespace ElleTia.Tests
         [Fact]
         public void NamedConnectionString()
         {
+            // A new application domain reads the config file: under xunit on Mono, once System.Web has read its
+            // configuration in the test's own domain, the test assembly's config file is no longer read there.
+            AppDomain domain = AppDomain.CreateDomain("named", null, AppDomain.CurrentDomain.SetupInformation);
+            try {
+                NamedQuery query = (NamedQuery)domain.CreateInstanceAndUnwrap(typeof(NamedQuery).Assembly.FullName, typeof(NamedQuery).FullName);
+                Assert.Equal(42, query.Answer());
+            }
+            finally {
+                AppDomain.Unload(domain);
+            }
+        }
+    }
+
+    public class NamedQuery : MarshalByRefObject
+    {
+        public int Answer()
+        {
             QuickDB db = new QuickDB("PostgresOdbc");
             db.Select("select 41 + 1 as answer");
-            Assert.Equal(42, db.GetInt("answer"));
+            return db.GetInt("answer");
         }
     }
 }
