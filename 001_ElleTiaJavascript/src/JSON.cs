@@ -525,7 +525,7 @@ namespace ElleTia.Javascript
                     "error", 
                     new JSON(
                         "message",
-                        e.Message
+                        new JSON(e.Message, false)
                     ).Add(
                         "type",
                         e.GetType().ToString()

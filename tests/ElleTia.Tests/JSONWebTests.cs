@@ -86,9 +86,9 @@ namespace ElleTia.Tests
         [Fact]
         public void LoadErrors()
         {
-            JSON missing = JSON.Load(url + "missing");
+            JSON missing = JSON.Load(url + "missing?a=1");
             Assert.True(missing.HasErrors());
-            Assert.Equal("Couldn't load JSON from: " + url + "missing", missing.Exception.Message);
+            Assert.Equal("Couldn't load JSON from: " + url + "missing?a=1", missing.Exception.Message);
             Assert.Contains("404", missing.Exception.InnerException.Message);
         }
 
