@@ -36,7 +36,6 @@ record Column(string Name, TypeInfo Type);
 
 class TdsSession
 {
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     static readonly Regex BulkPrelude = new(@"^\s*select @@trancount;\s*SET FMTONLY ON select \* from (.+?) SET FMTONLY OFF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     static readonly Regex InsertBulk = new(@"^\s*insert bulk (\S+)", RegexOptions.IgnoreCase);
 
@@ -195,7 +194,7 @@ class TdsSession
         if (requested >= 512 && requested <= 32767)
             packetSize = requested;
         output.EnvChange(1, database, "master");
-        output.Bytes(0xE3, 8, 0, 7, 5).Bytes(Collation).Bytes(0);
+        output.Bytes(0xE3, 8, 0, 7, 5).Bytes(TdsWriter.Collation).Bytes(0);
         output.EnvChange(4, packetSize.ToString(), "4096");
         var name = Encoding.Unicode.GetBytes("Stubs");
         output.Bytes(0xAD).U16(10 + name.Length).Bytes(1, 0x74, 0, 0, 4).Bytes((byte)(name.Length / 2)).Bytes(name).Bytes(15, 0, 0x07, 0xD0);
@@ -279,7 +278,7 @@ class TdsSession
             {
                 if (reader.FieldCount == 0)
                     continue;
-                var columns = Enumerable.Range(0, reader.FieldCount).Select(i => new Column(reader.GetName(i), OutType(reader.GetFieldType(i)))).ToList();
+                var columns = Columns(reader);
                 output.ColMetadata(columns);
                 long rows = 0;
                 while (reader.Read())
@@ -305,6 +304,8 @@ class TdsSession
         finally { running = null; }
     }
 
+    static List<Column> Columns(NpgsqlDataReader reader) => Enumerable.Range(0, reader.FieldCount).Select(i => new Column(reader.GetName(i), OutType(reader.GetFieldType(i)))).ToList();
+
     static TypeInfo OutType(Type t)
     {
         if (t == typeof(short) || t == typeof(int)) return new TypeInfo(0x26, 4);
@@ -327,7 +328,7 @@ class TdsSession
         try
         {
             using var reader = command.ExecuteReader();
-            columns = Enumerable.Range(0, reader.FieldCount).Select(i => new Column(reader.GetName(i), OutType(reader.GetFieldType(i)))).ToList();
+            columns = Columns(reader);
         }
         catch (Exception e)
         {
@@ -412,8 +413,7 @@ class TdsReader(byte[] data, int position)
         byte type = U8();
         switch (type)
         {
-            case 0x30: return new TypeInfo(type, 1);
-            case 0x32: return new TypeInfo(type, 1);
+            case 0x30: case 0x32: return new TypeInfo(type, 1);
             case 0x34: return new TypeInfo(type, 2);
             case 0x38: return new TypeInfo(type, 4);
             case 0x3B: return new TypeInfo(type, 4);
@@ -491,6 +491,7 @@ class TdsReader(byte[] data, int position)
 /// <summary>Writes TDS tokens, little-endian, into one message.</summary>
 class TdsWriter
 {
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     readonly MemoryStream buffer = new();
 
     public byte[] ToArray() => buffer.ToArray();
@@ -521,7 +522,7 @@ class TdsWriter
         {
             U32(0).U16(0x0009).Bytes(c.Type.Type);
             if (c.Type.Type == 0xE7)
-                U16(c.Type.MaxLen).Bytes(0x09, 0x04, 0xD0, 0x00, 0x34);
+                U16(c.Type.MaxLen).Bytes(Collation);
             else if (c.Type.Type == 0xA5)
                 U16(c.Type.MaxLen);
             else
