@@ -1725,16 +1725,14 @@ namespace ElleTia.Javascript
         public XmlNode ToXmlNode()
         {
             XmlDocument oXML = new XmlDocument();
+            XmlNode root = oXML.CreateElement("root");
+            this.ToXmlNode(root);
 
             // This means the root will be a name instead of an enclosing root object "<root>"
             if(this.IsDictionary && this.Length == 1) {
-                XmlNode res = oXML.CreateElement(new List<String>(_dictData.Keys)[0]);
-                _dictData[res.Name].ToXmlNode(res);
-                return res;
+                return root.RemoveChild(root.FirstChild);
             }
 
-            XmlNode root = oXML.CreateElement("root");
-            this.ToXmlNode(root);
             return root;
         }
 

@@ -111,6 +111,7 @@ namespace ElleTia.Tests
             Assert.Equal("?a=1&b=2", new JSON("{\"a\":1,\"b\":2}").ToQueryString());
             Assert.Equal("<root><a><c>1q\"</c></a><b id=\"7\">t</b></root>", j.ToXmlNode().OuterXml);
             Assert.Equal("<r><b id=\"7\">t</b><c>1</c></r>", new JSON("{\"r\":{\"b\":{\"_attributes\":{\"id\":\"7\"},\"_value\":\"t\"},\"c\":1}}").ToXML());
+            Assert.Equal("<book id=\"b1\" lang=\"en\">Dune</book>", new JSON("{\"book\":{\"_attributes\":{\"id\":\"b1\",\"lang\":\"en\"},\"_value\":\"Dune\"}}").ToXML());
         }
 
         [Fact]
