@@ -663,7 +663,7 @@ namespace ElleTia.Javascript
                 }
             }
             catch {
-                output = new StringBuilder("Error parsing JSON string at character " + index + " ('" + s[index] + "')");
+                output = new StringBuilder("Error parsing JSON string at character " + index + " ('" + (index < s.Length ? s[index].ToString() : "") + "')");
             }
 
             // Skip over the ending double-quotes
@@ -825,7 +825,7 @@ namespace ElleTia.Javascript
                 double dVal;
                 return 
                     !String.IsNullOrEmpty(_stringData) &&
-                    new Regex(@"^-?(\d{1,3})*(\,\d{3})*(\.\d+)?((e|E)(\+|-)?\d+)?$")
+                    new Regex(@"^-?\d*(\,\d{3})*(\.\d+)?((e|E)(\+|-)?\d+)?$")
                         .IsMatch(_stringData)
                     &&
                     double.TryParse(_stringData, out dVal);
@@ -1218,6 +1218,9 @@ namespace ElleTia.Javascript
 
                         // If null, this won't be an array or a string, but we want to preserve it having been a string if it was
                         _arrayData[0] = new JSON(_stringData);
+                        for(int i = 1; i < index; i++) {
+                            _arrayData[i] = new JSON();
+                        }
                         _arrayData[index]  = value;
                         _stringData        = null;
                     }
@@ -1331,7 +1334,7 @@ namespace ElleTia.Javascript
         {
             get {
                 double dRes = 0;
-                if(!String.IsNullOrEmpty(_stringData) && new Regex(@"^-?(\d{1,3})*(\,\d{3})*(\.\d+)?((e|E)(\+|-)?\d+)?$").IsMatch(_stringData)) {
+                if(!String.IsNullOrEmpty(_stringData) && new Regex(@"^-?\d*(\,\d{3})*(\.\d+)?((e|E)(\+|-)?\d+)?$").IsMatch(_stringData)) {
                     double.TryParse(_stringData, out dRes);
                 }
                 return dRes;
@@ -1441,6 +1444,10 @@ namespace ElleTia.Javascript
 
                     for(int i = 0; i < clone.Length && i < _arrayData.Length; i++) {
                         clone[i] = _arrayData[i];
+                    }
+
+                    for(int i = _arrayData.Length; i < clone.Length; i++) {
+                        clone[i] = new JSON();
                     }
 
                     _arrayData = clone;
@@ -1593,7 +1600,7 @@ namespace ElleTia.Javascript
 
                     sb.Append(' ', (level + 1) * indent);
                     sb.Append(QuoteKeys ? "\"" : "");
-                    sb.Append(kvp.Key);
+                    sb.Append(ExpandEscapeCharacters(kvp.Key));
                     sb.Append(QuoteKeys ? "\"" : "");
                     sb.Append(":");
                     sb.Append(kvp.Value.ToString(QuoteValues, QuoteKeys, indent, level + 1));
@@ -3270,7 +3277,7 @@ namespace ElleTia.Javascript
                     return j.DateTime >= k.DateTime;
                 }
                 if(j.IsBoolean && k.IsBoolean) {
-                    return !k.Boolean;
+                    return j.Boolean || !k.Boolean;
                 }
 
                 if(j.IsString && k.IsString) {
@@ -3314,7 +3321,7 @@ namespace ElleTia.Javascript
                     return j.DateTime <= k.DateTime;
                 }
                 if(j.IsBoolean && k.IsBoolean) {
-                    return !j.Boolean;
+                    return !j.Boolean || k.Boolean;
                 }
 
                 if(j.IsString && k.IsString) {
@@ -3410,12 +3417,13 @@ namespace ElleTia.Javascript
         /// <returns>The hash code of the JSON, resolved from the underlying structures.</returns>
         public override int GetHashCode()
         {
-            if(_arrayData != null) {
-                return _arrayData.GetHashCode();
-            }
-
-            if(_dictData != null) {
-                return _dictData.GetHashCode();
+            // Equal arrays and dictionaries hold equal values in the same order, whatever their keys (see ==)
+            if(_arrayData != null || _dictData != null) {
+                int hash = this.Length;
+                foreach(JSON j in this) {
+                    hash = hash * 31 + j.GetHashCode();
+                }
+                return hash;
             }
 
             if(_stringData != null) {
@@ -3678,7 +3686,7 @@ namespace ElleTia.Javascript
                                 try {
                                     using(Stream stream = ((HttpWebRequest)result.AsyncState).EndGetResponse(result).GetResponseStream()) {
                                         using(StreamReader reader = new StreamReader(stream)) {
-                                            callback(j.Add("response", new JSON(reader.ReadToEnd())));
+                                            callback(new JSON("response", new JSON(reader.ReadToEnd())));
                                         }
                                     }
                                 }

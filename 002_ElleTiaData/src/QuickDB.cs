@@ -12,6 +12,7 @@ namespace ElleTia.Data
         #region Globals_Or_Accessors
         private DataSet dbData;
         private SqlDataAdapter sqlAdapter;
+        private string sqlConnectionString;
         private OdbcDataAdapter odbcAdapter;
         private object LastResult;
         private Exception _LastException;
@@ -38,6 +39,7 @@ namespace ElleTia.Data
             else
             {
                 sqlAdapter = new SqlDataAdapter("", Connection);
+                sqlConnectionString = Connection;
                 sqlAdapter.InsertCommand = new SqlCommand("", sqlAdapter.SelectCommand.Connection);
                 sqlAdapter.UpdateCommand = new SqlCommand("", sqlAdapter.SelectCommand.Connection);
                 sqlAdapter.DeleteCommand = new SqlCommand("", sqlAdapter.SelectCommand.Connection);
@@ -385,7 +387,9 @@ namespace ElleTia.Data
                 tbl = dbData.Tables.Add();
             else
                 tbl = dbData.Tables[TableNumber];
-            if (tbl.Columns.Count <= Index || Index < 0)
+            if (Index < 0)
+                tbl.Columns.Add();
+            while (tbl.Columns.Count <= Index)
                 tbl.Columns.Add();
             DataRow row;
             if (tbl.Rows.Count <= RowNumber || RowNumber < 0)
@@ -406,7 +410,9 @@ namespace ElleTia.Data
             }
             else
                 tbl = dbData.Tables[TableName];
-            if (tbl.Columns.Count <= Index || Index < 0)
+            if (Index < 0)
+                tbl.Columns.Add();
+            while (tbl.Columns.Count <= Index)
                 tbl.Columns.Add();
             DataRow row;
             if (tbl.Rows.Count <= RowNumber || RowNumber < 0)
@@ -478,6 +484,13 @@ namespace ElleTia.Data
             {
                 dbData.Tables.RemoveAt(TableNumber);
                 dbData.Tables.Add(NewTable);
+                // DataTableCollection has no Insert: the tables after TableNumber move behind NewTable (tables in relations can't move)
+                while (dbData.Relations.Count == 0 && dbData.Tables.IndexOf(NewTable) > TableNumber)
+                {
+                    DataTable Next = dbData.Tables[TableNumber];
+                    dbData.Tables.Remove(Next);
+                    dbData.Tables.Add(Next);
+                }
             }
         }
         public void SetTable(DataTable NewTable, string TableName)
@@ -824,7 +837,7 @@ namespace ElleTia.Data
         {
             string Connection = string.Empty;
             if (sqlAdapter != null)
-                Connection = sqlAdapter.SelectCommand.Connection.ConnectionString;
+                Connection = sqlConnectionString;
             else if (odbcAdapter != null)
                 Connection = odbcAdapter.SelectCommand.Connection.ConnectionString;
             if (!string.IsNullOrEmpty(Connection))

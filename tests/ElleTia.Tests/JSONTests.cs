@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Threading.Tasks;
 using ElleTia.Javascript;
 using Xunit;
 
@@ -28,6 +29,9 @@ namespace ElleTia.Tests
             Assert.Equal(new TimeSpan(3, 4, 0), j["d"].Time.TimeOfDay);
             Assert.Equal("2", new JSON("a=1&b=2")["b"].String);
             Assert.Equal("1,3", new JSON("http://x/y?a=1&a=3")["a"].String);
+            JSON code = new JSON("1234567890123456789012345678901234567890A");
+            Task<bool> check = Task.Run(() => code.IsNumber || code.Number != 0);
+            Assert.True(check.Wait(5000) && !check.Result);
         }
 
         [Fact]
@@ -59,6 +63,11 @@ namespace ElleTia.Tests
             arr.Remove("4");
             arr.Length = 2;
             Assert.Equal("[1,null]", arr.ToString());
+            arr.Length = 3;
+            Assert.Equal("[1,null,null]", arr.ToString());
+            JSON grown = new JSON("a");
+            grown[2] = new JSON("3");
+            Assert.Equal("[\"a\",null,3]", grown.ToString());
             JSON dyn = new JSON().SetDynamic();
             dyn["x"]["y"] = new JSON("1");
             Assert.Equal("{\"x\":{\"y\":1}}", dyn.ToString());

@@ -100,6 +100,7 @@ namespace ElleTia.Tests
             t.Rows.Add(7, "bulk", new DateTime(2021, 5, 6));
             t.Rows.Add(8, DBNull.Value, DBNull.Value);
             QuickDB db = Connect();
+            db.Select("select count(*) from sql_items");
             db.Import("sql_items", t);
             Assert.False(db.HasErrors(), db.HasErrors() ? db.LastException.ToString() : "");
             db.Select("select * from sql_items order by id");

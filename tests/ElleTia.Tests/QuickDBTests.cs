@@ -105,7 +105,8 @@ namespace ElleTia.Tests
             db.SetTable(t, "people");
             Assert.Same(t, db.GetTable("people"));
             db.SetTable(new DataTable("x"), 0);
-            Assert.Equal("x", db.GetTableName(3));
+            Assert.Equal("x", db.GetTableName(0));
+            Assert.Equal("people", db.GetTableName(3));
         }
 
         [Fact]
