@@ -78,7 +78,6 @@ namespace ElleTia.Data
             sqlAdapter = null;
             odbcAdapter = null;
             LastResult = null;
-            LastResult = null;
             _LastException = null;
         }
         public override string ToString()
@@ -138,7 +137,7 @@ namespace ElleTia.Data
         public string GetString(string Name, string ValIfNull, int RowNumber, int TableNumber)
         {
             object value = GetValue(Name, ValIfNull, RowNumber, TableNumber);
-            return (value == null) ? (string)value : value.ToString();
+            return (value == null) ? null : value.ToString();
         }
         public string GetString(int Index) { return GetString(Index, _DefaultString, 0, 0); }
         public string GetString(int Index, string ValIfNull) { return GetString(Index, ValIfNull, 0, 0); }
@@ -148,7 +147,7 @@ namespace ElleTia.Data
         public string GetString(int Index, string ValIfNull, int RowNumber, int TableNumber)
         {
             object value = GetValue(Index, ValIfNull, RowNumber, TableNumber);
-            return (value == null) ? (string)value : value.ToString();
+            return (value == null) ? null : value.ToString();
         }
         public int GetInt(string Name) { return GetInt(Name, 0, 0, _DefaultInt); }
         public int GetInt(string Name, int RowNumber) { return GetInt(Name, RowNumber, 0, _DefaultInt); }
@@ -874,11 +873,10 @@ namespace ElleTia.Data
             }
             set
             {
-                int Timeout;
                 if (sqlAdapter != null)
-                { sqlAdapter.InsertCommand.CommandTimeout = Timeout = sqlAdapter.DeleteCommand.CommandTimeout = sqlAdapter.UpdateCommand.CommandTimeout = sqlAdapter.SelectCommand.CommandTimeout = value; }
+                { sqlAdapter.InsertCommand.CommandTimeout = sqlAdapter.DeleteCommand.CommandTimeout = sqlAdapter.UpdateCommand.CommandTimeout = sqlAdapter.SelectCommand.CommandTimeout = value; }
                 else if (odbcAdapter != null)
-                { odbcAdapter.InsertCommand.CommandTimeout = Timeout = odbcAdapter.DeleteCommand.CommandTimeout = odbcAdapter.UpdateCommand.CommandTimeout = odbcAdapter.SelectCommand.CommandTimeout = value; }
+                { odbcAdapter.InsertCommand.CommandTimeout = odbcAdapter.DeleteCommand.CommandTimeout = odbcAdapter.UpdateCommand.CommandTimeout = odbcAdapter.SelectCommand.CommandTimeout = value; }
             }
         }
         #endregion
@@ -893,7 +891,7 @@ namespace ElleTia.Data
         {
             try
             {
-                return pl((double)Convert.ToDouble(LastResult), Singular, Plural);
+                return pl(Convert.ToDouble(LastResult), Singular, Plural);
             }
             catch (Exception e)
             {
