@@ -929,15 +929,15 @@ namespace ElleTia.Data
         }
         public static string FromCamel(string str)
         {
-            string str2 = str.ToUpper();
+            string upper = str.ToUpper();
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            bool bol = true;
+            bool joinCapital = true;
             for (int i = 0; i < str.Length; i++)
             {
-                if (str[i] == str2[i] && !bol)
+                if (str[i] == upper[i] && !joinCapital)
                     sb.Append(' ');
                 sb.Append(str[i]);
-                bol = (str[i] == str2[i] && str[i] != 'A' && str[i] != 'I');
+                joinCapital = (str[i] == upper[i] && str[i] != 'A' && str[i] != 'I');
             }
             return sb.ToString().Trim();
         }
